@@ -49,8 +49,8 @@ public class VariableChannel : IDisposable
         string name,
         IVariableChannelListener channelListener,
         ILogger<VariableChannel> logger,
-        bool waitListener,
-        TimeSpan? timeout, bool continueCaptureContext, IReadOnlySet<string> variableFilter
+        bool waitListener = true,
+        TimeSpan? timeout = null, bool continueCaptureContext = false, IReadOnlySet<string> variableFilter = null
         )
     {
         channel = Channel.CreateUnbounded<TagChangedEventArgs>();
