@@ -127,7 +127,9 @@ public class VariableChannel : IDisposable
                                 await task.ConfigureAwait(continueCaptureContext);
                             }
                         }
-                        catch (Exception ex) when (ex is not TaskCanceledException)
+                        // A listener cancelled by its timeout is logged like any other failure,
+                        // and the loop goes on with the next change set.
+                        catch (Exception ex)
                         {
                             logger.LogError(ex, "{name} exception {traceId}", name, args.TraceId);
                         }
@@ -142,7 +144,11 @@ public class VariableChannel : IDisposable
                     }
                 }
             }
-            catch (Exception ex) when (ex is not OperationCanceledException)
+            catch (OperationCanceledException) when (tokenSource.IsCancellationRequested)
+            {
+                // Dispose cancelled the pending read; the loop conditions now end both loops.
+            }
+            catch (Exception ex)
             {
                 logger.LogError(ex, "{name} outter exception", name);
             }
