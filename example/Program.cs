@@ -23,7 +23,7 @@ using var channel = pool.Default.CreateChannel("print", (changes, token) =>
     return Task.CompletedTask;
 });
 
-var pairs = args.Select(arg => arg.Split('=', 2)).ToDictionary(pair => pair[0], pair => (object?)pair.ElementAtOrDefault(1));
+var pairs = args.Select(arg => arg.Split('=', 2)).ToDictionary(pair => pair[0], pair => (object)pair.ElementAtOrDefault(1)!);
 var written = await group.WriteVariableAsync(pairs, CancellationToken.None);
 Console.WriteLine($"write: {written.Code}");
 await Task.WhenAny(delivered.Task, Task.Delay(TimeSpan.FromSeconds(1)));
