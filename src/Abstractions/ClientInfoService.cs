@@ -57,12 +57,12 @@ namespace TALDAREN.Unit.RuntimeValue.Abstractions
                 _ => prefix
             };
             var newInfo = new ClientInfo(id, type);
-            // On a race the later writer replaces the stored entry, and ClientAdded is raised by
-            // every caller that missed the lookup, so a client can be reported as added more than
-            // once.
-            newInfo = _clientInfos.AddOrUpdate(id, newInfo, (key, oldInfo) => newInfo);
-            RaiseClientAdded(newInfo);
-            return newInfo;
+            // On a race the first stored entry stays, and only the caller that stored it raises
+            // ClientAdded.
+            var stored = _clientInfos.GetOrAdd(id, newInfo);
+            if (ReferenceEquals(stored, newInfo))
+                RaiseClientAdded(newInfo);
+            return stored;
         }
         public ClientInfo[] GetAllClientInfo()
         {

@@ -136,9 +136,11 @@ public class VariableChannel : IDisposable
                         finally
                         {
                             // Runs whether the listener succeeded or threw. Runs over 1000 ms are
-                            // logged at Warning.
+                            // logged at Warning. A listener not waited for may still run, so its
+                            // timeout source is left to its timer.
                             logger.Log(startTime.ElapsedMilliseconds > 1000 ? LogLevel.Warning : LogLevel.Trace, "{name} end {traceId} with {elapsed}ms", name, args.TraceId, startTime.ElapsedMilliseconds);
-                            timeoutCheckToken?.Dispose();
+                            if (waitListener)
+                                timeoutCheckToken?.Dispose();
                         }
 
                     }

@@ -231,7 +231,9 @@ public class VariableDataCache : IVariableDataCache
         Locker.EnterReadLock();
         try
         {
-            await action.Invoke(raws);
+            // The lock is held by this thread, so the action is waited for here: an await could
+            // resume on another thread, which cannot release it.
+            action.Invoke(raws).GetAwaiter().GetResult();
         }
         finally
         {
@@ -255,7 +257,9 @@ public class VariableDataCache : IVariableDataCache
         Locker.EnterWriteLock();
         try
         {
-            await action.Invoke(raws);
+            // The lock is held by this thread, so the action is waited for here: an await could
+            // resume on another thread, which cannot release it.
+            action.Invoke(raws).GetAwaiter().GetResult();
         }
         finally
         {

@@ -32,10 +32,11 @@ public class CacheTests
         var cache = NewPool().GetDataCache("c");
 
         cache.Write(map => map["a"] = new VariableValue { Value = 1 });
-        await cache.WriteAsync(map =>
+        // The async actions resume on another thread; the lock must still be released.
+        await cache.WriteAsync(async map =>
         {
+            await Task.Delay(10).ConfigureAwait(false);
             map["b"] = new VariableValue { Value = 2 };
-            return Task.CompletedTask;
         });
         using (cache.EntryWriteLock())
         {
@@ -45,10 +46,10 @@ public class CacheTests
 
         var read = "";
         cache.Read(map => read = string.Join(",", map.Keys.Order()));
-        await cache.ReadAsync(map =>
+        await cache.ReadAsync(async map =>
         {
+            await Task.Delay(10).ConfigureAwait(false);
             read += "|" + map["b"].Value;
-            return Task.CompletedTask;
         });
         using (cache.EntryReadLock())
         {
