@@ -86,20 +86,20 @@ namespace TALDAREN.Unit.RuntimeValue.Abstractions
 
             // Variables are split by the scope of their tag, so app values and client values go to
             // different caches; a missing tag or scope counts as App.
-            var l = map
+            var scopeGroups = map
             .GroupBy
             (x => x.Value.Tag?.ScopeType ?? VariableScopeType.App);
 
-            foreach (var r in l)
+            foreach (var scopeGroup in scopeGroups)
             {
-                var dataCache = GetDataCache(r.Key);
+                var dataCache = GetDataCache(scopeGroup.Key);
                 // A scope with no cache, such as Client when no client cache is found, is skipped
                 // without error.
                 if (dataCache is null)
                 {
                     continue;
                 }
-                dataCache.WriteAndNotify(r
+                dataCache.WriteAndNotify(scopeGroup
                 .ToDictionary(x => x.Key, x => x.Value), this, now);
             }
         }
@@ -132,10 +132,10 @@ namespace TALDAREN.Unit.RuntimeValue.Abstractions
             }
             // Only the subclass talks to the device; everything after this call is shared
             // bookkeeping on its result, which may be null if a subclass returns null.
-            var o = await OnWriteVariableAsync(variables, traceId, force, token);
-            if (NeedCacheWriteAndNotify(variables, o))
+            var result = await OnWriteVariableAsync(variables, traceId, force, token);
+            if (NeedCacheWriteAndNotify(variables, result))
             {
-                if (o?.Content != null)
+                if (result?.Content != null)
                 {
                     var map = new Dictionary<string, IVariableValue>();
                     var now = DateTime.Now;
@@ -144,14 +144,13 @@ namespace TALDAREN.Unit.RuntimeValue.Abstractions
                         // A value is cached only if the adapter knows the tag and the write result
                         // has an entry for that name; names missing from either are skipped.
                         if (GetTag(item.Key) is { } tag &&
-                            o.Content.TryGetValue(item.Key, out var q))
+                            result.Content.TryGetValue(item.Key, out var q))
                         {
                             // When notifyVariables is null every written variable is cached and
                             // announced; otherwise only the listed names are, even if others were
                             // written.
                             if (notifyVariables == null || notifyVariables.Contains(item.Key))
                             {
-                                var val = item.Value;
                                 // Only Good quality writes reach the cache, so a failed or
                                 // uncertain write never overwrites the last known value.
                                 if (q == DataQuality.Good)
@@ -161,7 +160,7 @@ namespace TALDAREN.Unit.RuntimeValue.Abstractions
                                         // The written object is converted through its string form,
                                         // so the cache holds the tag's own type. For example, an
                                         // int 5 for a tag of another type is parsed from "5".
-                                        val = tag.ToValue(item.Value?.ToString());
+                                        var val = tag.ToValue(item.Value?.ToString());
                                         map[item.Key] = new VariableValue()
                                         {
                                             DataQuality = q,
@@ -170,19 +169,14 @@ namespace TALDAREN.Unit.RuntimeValue.Abstractions
                                             Value = val,
                                             Mode = GetReadWriteMode(item.Key) ?? default
                                         };
-                                        // Skips the null assignment below, which only runs on the
-                                        // paths where nothing was added to the map.
-                                        continue;
                                     }
                                     catch (Exception)
                                     {
                                         // A value that cannot be converted is dropped from the
                                         // cache instead of failing the whole write, which has
                                         // already reached the device.
-                                        val = null;
                                     }
                                 }
-                                val = null;
                             }
                         }
                     }
@@ -196,18 +190,18 @@ namespace TALDAREN.Unit.RuntimeValue.Abstractions
             }
             // The End event carries each variable's quality as a tag when a result exists, and is
             // added whether or not caching ran.
-            if (o?.Content != null)
+            if (result?.Content != null)
             {
                 System.Diagnostics.Activity.Current?.
                                             AddEvent(new System.Diagnostics.ActivityEvent("End",
-                                            tags: new System.Diagnostics.ActivityTagsCollection(o.Content.Select(x => new KeyValuePair<string, object?>(x.Key, x.Value)))
+                                            tags: new System.Diagnostics.ActivityTagsCollection(result.Content.Select(x => new KeyValuePair<string, object?>(x.Key, x.Value)))
                                                                 ));
             }
             else
             {
                 System.Diagnostics.Activity.Current?.AddEvent(new System.Diagnostics.ActivityEvent("End"));
             }
-            return o;
+            return result;
         }
 
         protected virtual void OnWriteAndNotifying(Dictionary<string, IVariableValue> map, ref DateTime now)
