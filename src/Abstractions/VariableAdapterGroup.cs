@@ -68,7 +68,7 @@ public class VariableAdapterGroup : List<IVariableAdapter>, IVariableAdapter, ID
         // Content is null, ends as DenyError.
         var allFail = true;
         var allNoInit = true;
-        var allOther = true;
+        var allUnknown = true;
 
         foreach (var value in values)
         {
@@ -91,7 +91,7 @@ public class VariableAdapterGroup : List<IVariableAdapter>, IVariableAdapter, ID
 
                 if (x.Code is not ReadWriteCodeResult.DenyError) allFail = false;
                 if (x.Code is not ReadWriteCodeResult.NoInit) allNoInit = false;
-                if (x.Code is not ReadWriteCodeResult.Unknown) allOther = false;
+                if (x.Code is not ReadWriteCodeResult.Unknown) allUnknown = false;
             }
 
             if (x?.CheckResults != null)
@@ -114,7 +114,7 @@ public class VariableAdapterGroup : List<IVariableAdapter>, IVariableAdapter, ID
         {
             result.Code = ReadWriteCodeResult.NoInit;
         }
-        else if (allOther)
+        else if (allUnknown)
         {
             result.Code = ReadWriteCodeResult.Unknown;
         }
@@ -128,7 +128,7 @@ public class VariableAdapterGroup : List<IVariableAdapter>, IVariableAdapter, ID
         var group = names
             .Where(x => this.IsSupports(x))
             .GroupBy(x => this.GetAdapterByVariable(x))
-            .ToDictionary(x => x.Key, x => x.Select(y => y).ToList());
+            .ToDictionary(x => x.Key, x => x.ToList());
         var span = Activity.Current;
         if (span is not null)
         {
@@ -191,7 +191,7 @@ public class VariableAdapterGroup : List<IVariableAdapter>, IVariableAdapter, ID
     /// </summary>
     public IEnumerable<VariableInfo> Lookup()
     {
-        return this.Where(x => x.VariableLookup.Support).SelectMany(x => x.VariableLookup.Lookup()); ;
+        return this.Where(x => x.VariableLookup.Support).SelectMany(x => x.VariableLookup.Lookup());
     }
 
     /// <summary>
