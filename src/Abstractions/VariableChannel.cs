@@ -103,7 +103,7 @@ public class VariableChannel : IDisposable
                             // is still delivered even if no changes remain.
                             args = new TagChangedEventArgs(args.Changeds.Where(x => variableFilter.Contains(x.Name)).ToList(), args.VariableAdapter, args.Time, args.Features);
                         }
-                        var startTime = Stopwatch.StartNew();
+                        var stopwatch = Stopwatch.StartNew();
                         logger.LogTrace("{name} start {traceId} with {count} changes", name, args.TraceId, args.Changeds.Count);
 
                         var channelToken = CancellationToken.None;
@@ -138,7 +138,7 @@ public class VariableChannel : IDisposable
                             // Runs whether the listener succeeded or threw. Runs over 1000 ms are
                             // logged at Warning. A listener not waited for may still run, so its
                             // timeout source is left to its timer.
-                            logger.Log(startTime.ElapsedMilliseconds > 1000 ? LogLevel.Warning : LogLevel.Trace, "{name} end {traceId} with {elapsed}ms", name, args.TraceId, startTime.ElapsedMilliseconds);
+                            logger.Log(stopwatch.ElapsedMilliseconds > 1000 ? LogLevel.Warning : LogLevel.Trace, "{name} end {traceId} with {elapsed}ms", name, args.TraceId, stopwatch.ElapsedMilliseconds);
                             if (waitListener)
                                 timeoutCheckToken?.Dispose();
                         }

@@ -150,20 +150,20 @@ public class VariableDataCache : IVariableDataCache
     {
         ChannelReader<TagChangedEventArgs> reader = ((VariableDataCache)state!).channel.Reader;
 
-        TagChangedEventArgs? ea = default;
+        TagChangedEventArgs? lastArgs = default;
         while (true)
         {
-            long _last = Stopwatch.GetTimestamp();
+            long start = Stopwatch.GetTimestamp();
             {
                 try
                 {
-                    TagChangedEventArgs e = await reader.ReadAsync();
-                    ea = e;
+                    TagChangedEventArgs args = await reader.ReadAsync();
+                    lastArgs = args;
                     foreach (KeyValuePair<EventHandler<TagChangedEventArgs>, VariableChannel> item in tagChangedEvents)
                     {
                         try
                         {
-                            item.Value.DangerousAddEvent(e);
+                            item.Value.DangerousAddEvent(args);
                         }
                         catch (Exception ex)
                         {
@@ -178,10 +178,10 @@ public class VariableDataCache : IVariableDataCache
             }
             {
                 long now = Stopwatch.GetTimestamp();
-                if (ea != null)
+                if (lastArgs != null)
                 {
                     logger.LogTrace(
-                        $"All push [{ea.TraceId}] Used time {TimeSpan.FromTicks(now - _last)}, channel {tagChangedEvents.Count}");
+                        $"All push [{lastArgs.TraceId}] Used time {TimeSpan.FromTicks(now - start)}, channel {tagChangedEvents.Count}");
                 }
             }
         }
